@@ -15,13 +15,14 @@ namespace WelsaVio {
         public static string StartupNonce;
         /// <summary>
         /// Makes the process DPI-aware so rendered screenshots and form layout use real pixel
-        /// sizes; the call only exists on Vista and later, hence the major version 6 check.
+        /// sizes; the call only exists on Windows Vista and later, hence the Windows and major
+        /// version 6 check (elsewhere the major number is the kernel's).
         /// </summary>
         [System.Runtime.InteropServices.DllImport("user32.dll")] static extern bool SetProcessDPIAware();
         [STAThread]
         static int Main(string[] args) {
             try {
-                if (Environment.OSVersion.Version.Major >= 6) SetProcessDPIAware();
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6) SetProcessDPIAware();
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 // Only records the update receipt and nonce; it does not return, so a normal
@@ -34,9 +35,10 @@ namespace WelsaVio {
                     using(var dialog = new UpdateForm(new UpdatePreferences(), null, false)) {
                         // CreateControl(bool) is non-public; invoking it with true builds the
                         // window handles of a form that is never shown, which DrawToBitmap needs
-                        // to paint the controls.
+                        // to paint the controls. Mono has no such method, and its DrawToBitmap
+                        // makes the handle itself.
                         var create = typeof(Control).GetMethod("CreateControl", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new Type[]{typeof(bool)}, null);
-                        create.Invoke(dialog, new object[]{true});
+                        if (create != null) create.Invoke(dialog, new object[]{true});
                         dialog.PerformLayout();
                         using(var shot = new Bitmap(dialog.Width, dialog.Height)) { dialog.DrawToBitmap(shot, new Rectangle(0,0,dialog.Width,dialog.Height)); shot.Save(args[1]); }
                         dialog.Close();
@@ -47,7 +49,7 @@ namespace WelsaVio {
                     using(var form = new MainForm(true)) {
                         form.SeedPreview();
                         var create = typeof(Control).GetMethod("CreateControl", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new Type[]{typeof(bool)}, null);
-                        create.Invoke(form, new object[]{true});
+                        if (create != null) create.Invoke(form, new object[]{true});
                         form.PerformLayout();
                         using(var shot = new Bitmap(form.Width, form.Height)) { form.DrawToBitmap(shot, new Rectangle(0,0,form.Width,form.Height)); shot.Save(args[1]); }
                         form.Close();

@@ -113,7 +113,9 @@ namespace WelsaVio
      Call(form,"UpdateQueue");
      Call(form,"SetBusy",false);
      // Create UI handles/theme for this window without displaying it during tests.
-     typeof(Control).GetMethod("CreateControl",BindingFlags.Instance|BindingFlags.NonPublic,null,new[]{typeof(bool)},null).Invoke(form,new object[]{true});
+     // Mono has no CreateControl(bool); there the handles are made when first used.
+     var create=typeof(Control).GetMethod("CreateControl",BindingFlags.Instance|BindingFlags.NonPublic,null,new[]{typeof(bool)},null);
+     if(create!=null)create.Invoke(form,new object[]{true});
      form.PerformLayout();
      var chooseOutputButton=(Button)Field(form,"chooseOutputButton");
      var updatesButton=(Button)Field(form,"updatesButton");
@@ -125,8 +127,8 @@ namespace WelsaVio
 
      using(var updateDialog=(UpdateForm)Call(form,"CreateUpdateDialog"))
      {
-      typeof(Control).GetMethod("CreateControl",BindingFlags.Instance|BindingFlags.NonPublic,null,new[]{typeof(bool)},null).Invoke(updateDialog,new object[]{true});
-      Assert(Children(updateDialog).OfType<TextBox>().Any(x=>x.Text=="https://updates.example/app-updates/latest.json"),"Main-screen updater action opens the configured website update dialog");
+      if(create!=null)create.Invoke(updateDialog,new object[]{true});
+      Assert(Children(updateDialog).OfType<TextBox>().Any(x=>x.Text=="https://updates.example/welsavio-updates/latest.json"),"Main-screen updater action opens the configured website update dialog");
       bool cancelled=false;
       updateDialog.FormClosing+=delegate(object sender,FormClosingEventArgs e){cancelled=e.Cancel;};
       // Both flags are forced so the handoff path runs as if an install were in progress.

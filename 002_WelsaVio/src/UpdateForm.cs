@@ -256,8 +256,8 @@ namespace WelsaVio
                 // while installing is true, so the handoff cannot be interrupted.
                 installing = true;
                 close.Enabled = false;
-                string target;
-                using (var current = Process.GetCurrentProcess()) target = current.MainModule.FileName;
+                // The program's own file: under Mono the process's main module is the runtime.
+                string target = Application.ExecutablePath;
                 // Launching runs off the UI thread so the dialog stays responsive while the
                 // installer process starts.
                 await Task.Run(() => UpdateClient.LaunchInstaller(job, target));

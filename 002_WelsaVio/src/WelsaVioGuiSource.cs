@@ -30,8 +30,10 @@ public sealed class Plan { public List<Clip> Clips = new List<Clip>(); public do
 
 public sealed class Naming {
     static readonly Regex Token = new Regex(@"\{(show|source|episode|part|index)(?::(0{1,8}))?\}", RegexOptions.IgnoreCase);
+    // The characters Windows refuses in file names, spelled out because other systems report fewer.
+    static readonly char[] Invalid = Enumerable.Range(0, 32).Select(c => (char)c).Concat("\"<>|:*?\\/").ToArray();
     public static string Safe(string value) {
-        foreach (char c in Path.GetInvalidFileNameChars()) value = value.Replace(c, '_');
+        foreach (char c in Invalid) value = value.Replace(c, '_');
         value = value.Trim().TrimEnd('.', ' ');
         if (value.Length == 0) throw new ArgumentException("File name cannot be empty.");
         // Reserved Windows device names cannot be used as file names, even with an extension, so a
@@ -55,7 +57,7 @@ public sealed class Naming {
         });
         // Any brace left after replacement means a token the regex did not recognise.
         if (result.Contains("{") || result.Contains("}")) throw new ArgumentException("Unknown naming token. Use {show}, {source}, {episode:00}, {part:00}, {index:000}.");
-        if (result.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new ArgumentException("Output name contains an invalid Windows character. Do not use /, \\, :, *, ?, quotes or angle brackets.");
+        if (result.IndexOfAny(Invalid) >= 0) throw new ArgumentException("Output name contains an invalid Windows character. Do not use /, \\, :, *, ?, quotes or angle brackets.");
         result = Safe(result);
         if (!result.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase)) result += ".mp4";
         return result;

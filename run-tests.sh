@@ -1,0 +1,25 @@
+#!/usr/bin/env bash
+# Builds both programs, then runs the built-in checks (--self-test, --updater-test, --ui-test)
+# under Xvfb, each with fresh settings and update folders, and prints their results files.
+set -u
+cd "$(dirname "$0")"
+dotnet build 002_WelsaVio/WelsaVio.Splitter.csproj -c Release -nologo -v q || exit 1
+exe="$PWD/002_WelsaVio/bin/Release/net48/WelsaVio Splitter.exe"
+work=$(mktemp -d)
+passed=0
+failed=0
+for mode in self-test:TEST-RESULTS.txt updater-test:UPDATER-TEST-RESULTS.txt ui-test:UI-TEST-RESULTS.txt; do
+  name=${mode%%:*}
+  results=$work/$name/out/${mode#*:}
+  mkdir -p "$work/$name/settings" "$work/$name/updates"
+  WELSAVIO_SETTINGS_DIR="$work/$name/settings" WELSAVIO_UPDATES_DIR="$work/$name/updates" \
+    xvfb-run -a mono "$exe" "--$name" "$work/$name/out"
+  code=$?
+  echo "== --$name: exit $code"
+  cat "$results" 2>/dev/null || cat "${TMPDIR:-/tmp}/WelsaVio-startup-error.txt"
+  # The results files start with a UTF-8 byte order mark.
+  passed=$((passed + $(sed 's/^\xEF\xBB\xBF//' "$results" 2>/dev/null | grep -c '^PASS:')))
+  [ "$code" -eq 0 ] || failed=$((failed + 1))
+done
+echo "$passed passed, $failed failed"
+[ "$failed" -eq 0 ]
