@@ -72,21 +72,10 @@ namespace WelsaVio
             return new Label { Text = text, AutoSize = true, ForeColor = color, Anchor = AnchorStyles.Left, Margin = new Padding(0, 0, 8, 0) };
         }
 
-        Button ActionButton(string text, bool primary, int width, EventHandler action)
+        static Button ActionButton(string text, bool primary, int width, EventHandler action)
         {
-            var button = new StableButton
-            {
-                Text = text,
-                AutoSize = true,
-                MinimumSize = new Size(width, 35),
-                FlatStyle = FlatStyle.Flat,
-                BackColor = primary ? gold : field,
-                ForeColor = primary ? bg : ink,
-                Padding = new Padding(10, 3, 10, 3),
-                Margin = new Padding(0, 0, 8, 0)
-            };
-            button.FlatAppearance.BorderSize = 0;
-            button.Click += action;
+            var button = UpdateForm.ActionButton(text, primary, action);
+            button.MinimumSize = new Size(width, 35);
             return button;
         }
 
@@ -501,8 +490,8 @@ namespace WelsaVio
 
         public void SeedPreview()
         {
-            sources.AddRange(new[] { @"C:\Videos\Gunsmoke Episode 1.mp4", @"C:\Videos\Gunsmoke Episode 2.mp4", @"C:\Videos\Gunsmoke Episode 10.mp4" });
-            output.Text = @"D:\Split\Gunsmoke";
+            sources.AddRange(new[] { "Gunsmoke Episode 1.mp4", "Gunsmoke Episode 2.mp4", "Gunsmoke Episode 10.mp4" });
+            output.Text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "Gunsmoke");
             show.Text = "Gunsmoke";
             sample.Text = "Gunsmoke - E01 - Part01.mp4";
             parts.Value = 4;

@@ -35,8 +35,8 @@ namespace WelsaVio {
                     using(var dialog = new UpdateForm(new UpdatePreferences(), null, false)) {
                         // CreateControl(bool) is non-public; invoking it with true builds the
                         // window handles of a form that is never shown, which DrawToBitmap needs
-                        // to paint the controls. Mono has no such method, and its DrawToBitmap
-                        // makes the handle itself.
+                        // to paint the controls. Mono has no such method; there the handles are
+                        // made when first used.
                         var create = typeof(Control).GetMethod("CreateControl", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new Type[]{typeof(bool)}, null);
                         if (create != null) create.Invoke(dialog, new object[]{true});
                         dialog.PerformLayout();

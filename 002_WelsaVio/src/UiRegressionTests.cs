@@ -85,11 +85,33 @@ namespace WelsaVio
    return p;
   }
 
+  /// <summary>
+  /// Pumps messages so continuations can run; waits at most 30 seconds, then cancels the engine
+  /// so no process is left behind.
+  /// </summary>
+  private static void Pump(Func<bool> done,Engine engine,string timeout)
+  {
+   var stopwatch=Stopwatch.StartNew();
+   while(!done() && stopwatch.ElapsedMilliseconds<30000)
+   {
+    Application.DoEvents();
+    Thread.Sleep(10);
+   }
+   if(!done())
+   {
+    engine.Cancel();
+    throw new TimeoutException(timeout);
+   }
+   Application.DoEvents();
+  }
+
   public static int Run(string root)
   {
    Directory.CreateDirectory(root);
    try
    {
+    // The checks below save settings, so they go to a folder of this run.
+    Environment.SetEnvironmentVariable("WELSAVIO_SETTINGS_DIR",Path.Combine(root,"settings"));
     var runtime=RuntimeTools.Prepare(null);
     var engine=new Engine(Path.Combine(runtime,"ffmpeg.exe"),Path.Combine(runtime,"ffprobe.exe"));
     var input=Path.Combine(root,"Theme test.mp4");
@@ -173,21 +195,8 @@ namespace WelsaVio
      output.Text=changedOutput;
      Render(form,Path.Combine(root,"Splitting.png"));
 
-     var stopwatch=Stopwatch.StartNew();
-     // Pumps messages so continuations can run; waits at most 30 seconds, then cancels the engine
-     // so no process is left behind.
-     while(!work.IsCompleted && stopwatch.ElapsedMilliseconds<30000)
-     {
-      Application.DoEvents();
-      Thread.Sleep(10);
-     }
-     if(!work.IsCompleted)
-     {
-      engine.Cancel();
-      throw new TimeoutException("UI split test timed out");
-     }
+     Pump(()=>work.IsCompleted,engine,"UI split test timed out");
      work.GetAwaiter().GetResult();
-     Application.DoEvents();
      // Two parts requested, so exactly two clips are expected in the first folder and none in the
      // new one.
      Assert(Directory.GetFiles(firstOutput,"*.mp4").Length==2 && !Directory.Exists(changedOutput),"Changing the output selection cannot redirect clips from the running batch");
@@ -197,20 +206,55 @@ namespace WelsaVio
      // Reset because the pumping above may have left a different current context.
      SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
      var followUp=(Task)Call(form,"RunWork",true);
-     stopwatch.Restart();
-     while(!followUp.IsCompleted && stopwatch.ElapsedMilliseconds<30000)
-     {
-      Application.DoEvents();
-      Thread.Sleep(10);
-     }
-     if(!followUp.IsCompleted)
-     {
-      engine.Cancel();
-      throw new TimeoutException("Second UI split test timed out");
-     }
+     Pump(()=>followUp.IsCompleted,engine,"Second UI split test timed out");
      followUp.GetAwaiter().GetResult();
-     Application.DoEvents();
      Assert(Directory.GetFiles(changedOutput,"*.mp4").Length==2,"The next batch saves in the manually selected output folder");
+
+     // Preview plans the names without encoding; against a finished batch it is refused before
+     // anything runs, and the window unlocks again.
+     var status=(System.Windows.Forms.Label)Field(form,"status");
+     output.Text=Path.Combine(root,"preview");
+     var preview=(Task)Call(form,"RunWork",false);
+     Pump(()=>preview.IsCompleted,engine,"UI preview test timed out");
+     Assert(((TextBox)Field(form,"log")).Lines.Count(x=>x.EndsWith(".mp4"))==2 && !Directory.Exists(output.Text),"Preview lists the planned names without encoding");
+     output.Text=changedOutput;
+     var refused=(Task)Call(form,"RunWork",false);
+     Pump(()=>refused.IsCompleted,engine,"UI refused preview timed out");
+     Assert(status.Text.StartsWith("Failed: Output already exists") && !(bool)Field(form,"busy") && ((Button)Field(form,"start")).Enabled,"Existing parts refuse the batch and unlock the window");
+     Set(form,"ready",false);
+     Call(form,"RunWork",true);
+     Assert(!(bool)Field(form,"busy") && status.Text.Contains("FFmpeg"),"Nothing starts before FFmpeg is ready");
+    }
+
+    // The Updates dialog saves the address and the automatic-check setting before it checks;
+    // nothing listens on that port, so the check fails.
+    using(var dialog=new UpdateForm(new UpdatePreferences(),null,false))
+    {
+     ((TextBox)typeof(UpdateForm).GetField("feed",BindingFlags.Instance|BindingFlags.NonPublic).GetValue(dialog)).Text="https://localhost:9/latest.json";
+     ((CheckBox)typeof(UpdateForm).GetField("auto",BindingFlags.Instance|BindingFlags.NonPublic).GetValue(dialog)).Checked=false;
+     var check=(Task)typeof(UpdateForm).GetMethod("Check",BindingFlags.Instance|BindingFlags.NonPublic).Invoke(dialog,null);
+     Pump(()=>check.IsCompleted,engine,"Update check timed out");
+     var saved=UpdatePreferences.Load();
+     Assert(saved.FeedUrl=="https://localhost:9/latest.json" && !saved.AutomaticChecks && ((System.Windows.Forms.Label)typeof(UpdateForm).GetField("state",BindingFlags.Instance|BindingFlags.NonPublic).GetValue(dialog)).Text=="Could not check for updates.","Updates dialog saves its address and automatic-check setting, then checks");
+    }
+
+    // A real start, with the automatic update check switched off above: an unreadable
+    // settings file gives the defaults, FFmpeg is made ready, and what is saved on closing comes
+    // back at the next start.
+    File.WriteAllText(Path.Combine(UpdatePaths.SettingsRoot,"settings.json"),"{not json");
+    using(var first=new MainForm(false))
+    {
+     Assert(((TextBox)Field(first,"show")).Text==new Settings().Show,"Unreadable settings give the defaults");
+     first.Show();
+     Pump(()=>(bool)Field(first,"ready"),engine,"FFmpeg was not made ready");
+     ((TextBox)Field(first,"show")).Text="Saved Show";
+     ((NumericUpDown)Field(first,"parts")).Value=7;
+     first.Close();
+     Application.DoEvents();
+    }
+    using(var second=new MainForm(false))
+    {
+     Assert(((TextBox)Field(second,"show")).Text=="Saved Show" && ((NumericUpDown)Field(second,"parts")).Value==7,"Settings saved on closing come back at the next start");
     }
 
     // The count is taken before this line is added, so it counts only PASS entries.

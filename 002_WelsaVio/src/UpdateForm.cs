@@ -16,10 +16,10 @@ namespace WelsaVio
     {
         readonly UpdatePreferences preferences;
         readonly UpdateClient client = new UpdateClient();
-        readonly Color bg = ColorTranslator.FromHtml("#0a0a0a");
-        readonly Color field = ColorTranslator.FromHtml("#1c1c10");
-        readonly Color gold = ColorTranslator.FromHtml("#f5c400");
-        readonly Color ink = ColorTranslator.FromHtml("#f0f0e8");
+        static readonly Color bg = ColorTranslator.FromHtml("#0a0a0a");
+        static readonly Color field = ColorTranslator.FromHtml("#1c1c10");
+        static readonly Color gold = ColorTranslator.FromHtml("#f5c400");
+        static readonly Color ink = ColorTranslator.FromHtml("#f0f0e8");
         TextBox feed, notes;
         CheckBox auto;
         Label state, latest;
@@ -65,7 +65,10 @@ namespace WelsaVio
             };
         }
 
-        Button ActionButton(string text, bool primary, EventHandler action)
+        /// <summary>
+        /// Also builds the main window's buttons, so both windows share one button theme.
+        /// </summary>
+        internal static Button ActionButton(string text, bool primary, EventHandler action)
         {
             var button = new StableButton
             {
