@@ -242,6 +242,9 @@ namespace WelsaVio
 
         static void WaitForParent(InstallRequest request, string target)
         {
+            // Off Windows (Mono) a process this helper did not start can be neither identified
+            // nor waited for, and the running executable is not locked there, so nothing waits.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             Process parent;
             // If no process has this id, the app has already exited, so there is nothing to wait
             // for.
