@@ -38,9 +38,9 @@ namespace WelsaVio
    results.Add("PASS: "+label);
   }
 
-  private static object Field(MainForm form,string name)
+  private static object Field(Form form,string name)
   {
-   return typeof(MainForm).GetField(name,BindingFlags.Instance|BindingFlags.NonPublic).GetValue(form);
+   return form.GetType().GetField(name,BindingFlags.Instance|BindingFlags.NonPublic).GetValue(form);
   }
 
   private static void Set(MainForm form,string name,object value)
@@ -48,9 +48,9 @@ namespace WelsaVio
    typeof(MainForm).GetField(name,BindingFlags.Instance|BindingFlags.NonPublic).SetValue(form,value);
   }
 
-  private static object Call(MainForm form,string name,params object[] values)
+  private static object Call(Form form,string name,params object[] values)
   {
-   return typeof(MainForm).GetMethod(name,BindingFlags.Instance|BindingFlags.NonPublic).Invoke(form,values);
+   return form.GetType().GetMethod(name,BindingFlags.Instance|BindingFlags.NonPublic).Invoke(form,values);
   }
 
   /// <summary>
@@ -230,12 +230,12 @@ namespace WelsaVio
     // nothing listens on that port, so the check fails.
     using(var dialog=new UpdateForm(new UpdatePreferences(),null,false))
     {
-     ((TextBox)typeof(UpdateForm).GetField("feed",BindingFlags.Instance|BindingFlags.NonPublic).GetValue(dialog)).Text="https://localhost:9/latest.json";
-     ((CheckBox)typeof(UpdateForm).GetField("auto",BindingFlags.Instance|BindingFlags.NonPublic).GetValue(dialog)).Checked=false;
-     var check=(Task)typeof(UpdateForm).GetMethod("Check",BindingFlags.Instance|BindingFlags.NonPublic).Invoke(dialog,null);
+     ((TextBox)Field(dialog,"feed")).Text="https://localhost:9/latest.json";
+     ((CheckBox)Field(dialog,"auto")).Checked=false;
+     var check=(Task)Call(dialog,"Check");
      Pump(()=>check.IsCompleted,engine,"Update check timed out");
      var saved=UpdatePreferences.Load();
-     Assert(saved.FeedUrl=="https://localhost:9/latest.json" && !saved.AutomaticChecks && ((System.Windows.Forms.Label)typeof(UpdateForm).GetField("state",BindingFlags.Instance|BindingFlags.NonPublic).GetValue(dialog)).Text=="Could not check for updates.","Updates dialog saves its address and automatic-check setting, then checks");
+     Assert(saved.FeedUrl=="https://localhost:9/latest.json" && !saved.AutomaticChecks && ((System.Windows.Forms.Label)Field(dialog,"state")).Text=="Could not check for updates.","Updates dialog saves its address and automatic-check setting, then checks");
     }
 
     // A real start, with the automatic update check switched off above: an unreadable
