@@ -19,10 +19,7 @@ namespace WelsaVio
     {
         readonly bool preview;
         readonly List<string> sources = new List<string>();
-        readonly Color bg = ColorTranslator.FromHtml("#0a0a0a");
-        readonly Color field = ColorTranslator.FromHtml("#1c1c10");
-        readonly Color gold = ColorTranslator.FromHtml("#f5c400");
-        readonly Color ink = ColorTranslator.FromHtml("#f0f0e8");
+        static readonly Color bg = UpdateForm.bg, field = UpdateForm.field, gold = UpdateForm.gold, ink = UpdateForm.ink;
         readonly UpdatePreferences preferences;
         ReleaseInfo release;
         Engine engine;

@@ -16,10 +16,11 @@ namespace WelsaVio
     {
         readonly UpdatePreferences preferences;
         readonly UpdateClient client = new UpdateClient();
-        static readonly Color bg = ColorTranslator.FromHtml("#0a0a0a");
-        static readonly Color field = ColorTranslator.FromHtml("#1c1c10");
-        static readonly Color gold = ColorTranslator.FromHtml("#f5c400");
-        static readonly Color ink = ColorTranslator.FromHtml("#f0f0e8");
+        // The main window takes its colours from here too, so the theme is set in one place.
+        internal static readonly Color bg = ColorTranslator.FromHtml("#0a0a0a");
+        internal static readonly Color field = ColorTranslator.FromHtml("#1c1c10");
+        internal static readonly Color gold = ColorTranslator.FromHtml("#f5c400");
+        internal static readonly Color ink = ColorTranslator.FromHtml("#f0f0e8");
         TextBox feed, notes;
         CheckBox auto;
         Label state, latest;
