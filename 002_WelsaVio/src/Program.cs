@@ -59,9 +59,10 @@ namespace WelsaVio {
                 Application.Run(new MainForm(false));
                 return 0;
             } catch(Exception ex) {
-                // With any command-line argument the run is treated as unattended, so the error
-                // goes to a temp file instead of a blocking message box.
-                if(args.Length > 0) { File.WriteAllText(Path.Combine(Path.GetTempPath(), "WelsaVio-startup-error.txt"), ex.ToString()); return 1; }
+                // With any command-line argument but the restart after an update, which opens the
+                // window for the user, the run is unattended, so the error goes to a temp file
+                // instead of a blocking message box.
+                if(args.Length > 0 && args[0] != "--updated") { File.WriteAllText(Path.Combine(Path.GetTempPath(), "WelsaVio-startup-error.txt"), ex.ToString()); return 1; }
                 MessageBox.Show(ex.Message, "WelsaVio Splitter", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return 1;
             }
