@@ -55,8 +55,10 @@ public sealed class Naming {
             int digits = Math.Max(m.Groups[2].Length, maxNumber.ToString(CultureInfo.InvariantCulture).Length);
             return number.ToString(new string('0', digits), CultureInfo.InvariantCulture);
         });
-        // Any brace left after replacement means a token the regex did not recognise.
-        if (result.Contains("{") || result.Contains("}")) throw new ArgumentException("Unknown naming token. Use {show}, {source}, {episode:00}, {part:00}, {index:000}.");
+        // Any brace left in the template once its tokens are taken out means a token the regex
+        // did not recognise; the show and source names may hold braces of their own.
+        string unknown = Token.Replace(s.Template.Trim(), "");
+        if (unknown.Contains("{") || unknown.Contains("}")) throw new ArgumentException("Unknown naming token. Use {show}, {source}, {episode:00}, {part:00}, {index:000}.");
         if (result.IndexOfAny(Invalid) >= 0) throw new ArgumentException("Output name contains an invalid Windows character. Do not use /, \\, :, *, ?, quotes or angle brackets.");
         result = Safe(result);
         if (!result.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase)) result += ".mp4";
