@@ -4,8 +4,8 @@
 # then the two picture modes.
 set -u
 cd "$(dirname "$0")"
-dotnet build 002_WelsaVio/WelsaVio.Splitter.csproj -c Release -nologo -v q || exit 1
-exe="$PWD/002_WelsaVio/bin/Release/net48/WelsaVio Splitter.exe"
+dotnet build WelsaVio.Splitter/WelsaVio.Splitter.csproj -c Release -nologo -v q || exit 1
+exe="$PWD/WelsaVio.Splitter/bin/Release/net48/WelsaVio Splitter.exe"
 work=$(mktemp -d)
 passed=0
 failed=0

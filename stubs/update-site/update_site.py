@@ -2,7 +2,7 @@
 """Stand-in for the maker's update website, for trying updates on this machine.
 
 It publishes a package with a feed signed by the development key beside this file
-(signing-key.pem, the private half of 001_WelsaVio/update-public-key.xml) and serves
+(signing-key.pem, the private half of WelsaVio.UpdateHelper/update-public-key.xml) and serves
 both over HTTPS on 127.0.0.1. Python 3's standard library and the openssl command only.
 
   update_site.py publish PACKAGE.exe VERSION [NOTES]
