@@ -106,7 +106,7 @@ namespace WelsaVio
             var title = TextLabel("SOFTWARE UPDATES", gold);
             title.Font = new Font("Segoe UI Semibold", 16f);
             layout.Controls.Add(title, 0, 0);
-            layout.Controls.Add(TextLabel("Installed version: 2.1.2", ink), 0, 1);
+            layout.Controls.Add(TextLabel("Installed version: " + AppRelease.Version, ink), 0, 1);
             layout.Controls.Add(TextLabel("Update address on your website", ink), 0, 2);
             feed = new TextBox { Text = preferences.FeedUrl, Dock = DockStyle.Fill, BackColor = field, ForeColor = ink, BorderStyle = BorderStyle.FixedSingle };
             layout.Controls.Add(feed, 0, 3);
@@ -150,7 +150,7 @@ namespace WelsaVio
             // An update counts as available only when its Number is strictly greater than
             // AppRelease.Current, so an equal or older feed entry never enables install.
             var available = release != null && release.Number > AppRelease.Current;
-            latest.Text = available ? "New version available: " + release.version : "Current version: 2.1.2";
+            latest.Text = available ? "New version available: " + release.version : "Current version: " + AppRelease.Version;
             notes.Text = release == null
                 ? "App updates come from your website.\r\n\r\nInstall restarts the app. Your saved settings and videos are kept."
                 : release.notes ?? "";
@@ -217,7 +217,7 @@ namespace WelsaVio
             if (release != null) ShowRelease();
             else
             {
-                latest.Text = "Installed version: 2.1.2";
+                latest.Text = "Installed version: " + AppRelease.Version;
                 install.Enabled = false;
             }
         }

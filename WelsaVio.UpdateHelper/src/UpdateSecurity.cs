@@ -133,7 +133,7 @@ namespace WelsaVio {
             // default credentials are never sent to the update host.
             using (HttpClientHandler handler = new HttpClientHandler() { AllowAutoRedirect = false, UseCookies = false, UseDefaultCredentials = false })
             using (HttpClient client = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan }) {
-                client.DefaultRequestHeaders.UserAgent.ParseAdd("WelsaVioSplitter/2.1.2");
+                client.DefaultRequestHeaders.UserAgent.ParseAdd("WelsaVioSplitter/" + AppRelease.Version);
                 client.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue() { NoCache = true };
                 // Follows at most five redirects by hand so every hop is checked for HTTPS first;
                 // a sixth 3xx response, or one without a Location header, throws.
