@@ -305,11 +305,11 @@ public sealed class ThemedProgress : Control {
     public ThemedProgress() { Maximum = 1000; DoubleBuffered = true; }
     protected override void OnPaint(PaintEventArgs e) {
         base.OnPaint(e);
-        e.Graphics.Clear(ColorTranslator.FromHtml("#1c1c10"));
+        e.Graphics.Clear(UpdateForm.field);
         // Value is clamped to 0..Maximum, and a non-positive Maximum draws an empty bar instead of
         // dividing by zero.
         int width = Maximum <= 0 ? 0 : (int)((double)ClientSize.Width * Math.Max(0, Math.Min(Maximum, Value)) / Maximum);
-        using (var brush = new SolidBrush(ColorTranslator.FromHtml("#f5c400"))) e.Graphics.FillRectangle(brush, 0, 0, width, ClientSize.Height);
+        using (var brush = new SolidBrush(UpdateForm.gold)) e.Graphics.FillRectangle(brush, 0, 0, width, ClientSize.Height);
         using (var pen = new Pen(ColorTranslator.FromHtml("#2a2a00"))) if (ClientSize.Width > 0 && ClientSize.Height > 0) e.Graphics.DrawRectangle(pen, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
     }
 }

@@ -16,7 +16,8 @@ namespace WelsaVio
     {
         readonly UpdatePreferences preferences;
         readonly UpdateClient client = new UpdateClient();
-        // The main window takes its colours from here too, so the theme is set in one place.
+        // The main window and the progress bar take their colours from here too, so the theme is
+        // set in one place.
         internal static readonly Color bg = ColorTranslator.FromHtml("#0a0a0a");
         internal static readonly Color field = ColorTranslator.FromHtml("#1c1c10");
         internal static readonly Color gold = ColorTranslator.FromHtml("#f5c400");
