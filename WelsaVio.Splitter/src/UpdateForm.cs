@@ -182,8 +182,7 @@ namespace WelsaVio
             ShowRelease();
             try
             {
-                var token = cancellation.Token;
-                release = await client.Check(preferences.FeedUrl, token);
+                release = await client.Check(preferences.FeedUrl, cancellation.Token);
                 preferences.LastCheckUtc = DateTime.UtcNow;
                 preferences.Save();
                 state.Text = release.Number > AppRelease.Current
