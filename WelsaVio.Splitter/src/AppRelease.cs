@@ -83,11 +83,11 @@ namespace WelsaVio {
 
     public static class UpdateSecurity {
         public static Uri Https(string value) {
-            Uri value_uri;
+            Uri uri;
             // Only absolute HTTPS addresses without user info or fragment are accepted.
-            if(!Uri.TryCreate(value,UriKind.Absolute,out value_uri) || value_uri.Scheme!=Uri.UriSchemeHttps || !string.IsNullOrEmpty(value_uri.UserInfo) || !string.IsNullOrEmpty(value_uri.Fragment))
+            if(!Uri.TryCreate(value,UriKind.Absolute,out uri) || uri.Scheme!=Uri.UriSchemeHttps || !string.IsNullOrEmpty(uri.UserInfo) || !string.IsNullOrEmpty(uri.Fragment))
                 throw new ArgumentException("A valid HTTPS update address is required.");
-            return value_uri;
+            return uri;
         }
 
         public static Version VersionNumber(string text) {
@@ -103,8 +103,8 @@ namespace WelsaVio {
             // The 64 KB cap is applied before deserializing, matching MaxJsonLength, so oversized
             // feeds are rejected early.
             if(string.IsNullOrWhiteSpace(envelope) || envelope.Length>65536) throw new ArgumentException("Update information is empty or too large.");
-            var serialize=new JavaScriptSerializer{ MaxJsonLength=65536 };
-            SignedRelease signed=serialize.Deserialize<SignedRelease>(envelope);
+            var serializer=new JavaScriptSerializer{ MaxJsonLength=65536 };
+            SignedRelease signed=serializer.Deserialize<SignedRelease>(envelope);
             if(signed==null || string.IsNullOrEmpty(signed.payload) || string.IsNullOrEmpty(signed.signature)) throw new ArgumentException("Update information is not signed.");
             // Invalid Base64 throws FormatException, which is not an ArgumentException.
             byte[] payloadBytes=Convert.FromBase64String(signed.payload), signature=Convert.FromBase64String(signed.signature);
@@ -117,7 +117,7 @@ namespace WelsaVio {
                 }
             }
             // The strict UTF-8 decoder throws on invalid bytes instead of substituting characters.
-            ReleaseInfo release=serialize.Deserialize<ReleaseInfo>(new System.Text.UTF8Encoding(false,true).GetString(payloadBytes));
+            ReleaseInfo release=serializer.Deserialize<ReleaseInfo>(new System.Text.UTF8Encoding(false,true).GetString(payloadBytes));
             if(release==null || release.appId!=AppRelease.AppId) throw new ArgumentException("This update belongs to another application.");
             release.Number=VersionNumber(release.version);
             Https(release.url);
